@@ -1,0 +1,27 @@
+using System;
+using System.Runtime.InteropServices;
+
+
+namespace PrinoVex.Zip
+{
+	class Win32
+	{
+		[DllImport("shell32.dll")]
+		public static extern IntPtr SHGetFileInfo(string pszPath,uint dwFileAttributes,ref SHFILEINFO psfi,uint cbSizeFileInfo,uint uFlags);
+	
+	}
+
+
+
+	[StructLayout(LayoutKind.Sequential, CharSet=CharSet.Auto)] 
+public struct SHFILEINFO  
+{    
+	public IntPtr hIcon;
+	public IntPtr iIcon;   
+	public uint dwAttributes;   
+	[MarshalAs(UnmanagedType.ByValTStr, SizeConst=260)]                 
+	public string szDisplayName;   
+	[MarshalAs(UnmanagedType.ByValTStr, SizeConst=80)]  
+	public string szTypeName; 
+}; 
+}
