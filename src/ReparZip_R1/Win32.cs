@@ -6,6 +6,10 @@ namespace PrinoVex.Zip
 {
 	class Win32
 	{
+		public const uint FILE_ATTRIBUTE_NORMAL = 0x80;
+		public const uint SHGFI_TYPENAME = 0x400;
+		public const uint SHGFI_USEFILEATTRIBUTES = 0x10;
+
 		[DllImport("shell32.dll")]
 		public static extern IntPtr SHGetFileInfo(string pszPath,uint dwFileAttributes,ref SHFILEINFO psfi,uint cbSizeFileInfo,uint uFlags);
 	

@@ -159,6 +159,9 @@ namespace PrinoVex.Zip
 
 					if(IsCorrupted)
 						readCorruptFiles(zipFile, filePosition, centralHeaderArr, zipFileReader);
+					if(FileRead != null)
+						foreach(ZipFileEntry fileEntry in FileEntries.Values)
+							FileRead(fileEntry);
 					if(Completed != null)
 					{
 						Completed();
