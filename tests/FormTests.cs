@@ -30,6 +30,7 @@ namespace RepairZip.Tests
             using (MainForm mainForm = new MainForm())
             {
                 mainForm.OpenZip(ZipFileTests.Data("three.zip"));
+                Assert.AreEqual("3 entries", mainForm.statusLabel.Text);
                 Assert.AreEqual(3, mainForm.listView.Items.Count);
                 foreach (string[] row in new string[][] { new string[] { "a.txt", "1" }, new string[] { "b.txt", "360" }, new string[] { "dir/c.txt", "150" } })
                 {

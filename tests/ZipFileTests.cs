@@ -42,5 +42,59 @@ namespace RepairZip.Tests
             Assert.AreEqual(Expected("b.txt"), Contents(zip, "b.txt"));
             Assert.IsNull(zip.GetFileContents("missing.txt"));
         }
+
+        bool corrupt;
+
+        ZipFile Read(string fileName)
+        {
+            ZipFile zip = new ZipFile(fileName);
+            corrupt = false;
+            zip.FileCorrupt = delegate { corrupt = true; };
+            zip.Read();
+            return zip;
+        }
+
+        static void AssertEveryEntry(ZipFile zip)
+        {
+            CollectionAssert.AreEquivalent(new string[] { "dir/", "dir/c.txt", "e.txt", "a.txt", "b.txt" }, zip.FileEntries.Keys);
+            foreach (string fileName in zip.FileEntries.Keys)
+                Assert.AreEqual(Expected(fileName), Contents(zip, fileName), fileName);
+        }
+
+        [Test]
+        public void SoundZipWithAFolderAndAnEmptyFileIsReadWithoutRepair()
+        {
+            ZipFile zip = Read(Data("full.zip"));
+            Assert.IsFalse(corrupt);
+            Assert.IsFalse(zip.IsCorrupted);
+            AssertEveryEntry(zip);
+            foreach (ZipFileEntry entry in zip.FileEntries.Values)
+                Assert.IsNotNull(entry.CentralHeader, entry.FileName);
+        }
+
+        [Test]
+        public void ZipWithBytesPutBeforeItIsRepairedToTheLastEntry()
+        {
+            ZipFile zip = Read(Data("damaged.zip"));
+            Assert.IsTrue(corrupt);
+            AssertEveryEntry(zip);
+        }
+
+        [Test]
+        public void ZipWithSizesInADataDescriptorIsReadThroughTheRepair()
+        {
+            ZipFile zip = Read(Data("stdin.zip"));
+            Assert.AreEqual(Expected("b.txt"), Contents(zip, "-"));
+        }
+
+        [Test]
+        public void FileThatIsNotAZipGivesNoEntries()
+        {
+            string fileName = Path.GetTempFileName();
+            File.WriteAllText(fileName, "This text is not a zip archive.");
+            ZipFile zip = Read(fileName);
+            File.Delete(fileName);
+            Assert.AreEqual(0, zip.FileEntries.Count);
+        }
     }
 }

@@ -147,6 +147,7 @@ namespace PrinoVex.Zip
 				{
 					ZipFileEntry tempEntry;
 					zipFileReader = new BinaryReader(zipFile);
+					zipFile.Seek(-4,SeekOrigin.Current);
 					int check = zipFileReader.ReadInt32();
 					if(check != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 					{
@@ -154,6 +155,8 @@ namespace PrinoVex.Zip
 							FileCorrupt();
 						skipCorruptPortion(zipFile,zipFileReader,ref filePosition,ref check);
 					}
+					else
+						zipFile.Seek(-4,SeekOrigin.Current);
 					centralHeaderArr = new ArrayList();
 					tempEntry = readFromCentralDirectory(zipFile,zipFileReader,centralHeaderArr);
 
@@ -203,6 +206,7 @@ namespace PrinoVex.Zip
 					tempEntry.CentralHeader = ch;	
 					
 					initZipFileName(tempEntry,tempEntry.CentralHeader.FileNameLength,zipFileReader);
+					zipFileReader.ReadBytes(ch.ExtraFieldLength + ch.FileCommentLength);
 					ch.FileName = tempEntry.FileName;
 					tempEntry.CentralHeader.FileName = tempEntry.FileName;
 					tempEntry.CompressRatio = (float)(1-(float)((float)tempEntry.CentralHeader.CompressedSize / (float)tempEntry.CentralHeader.UncompressedSize)) * 100;
@@ -286,6 +290,7 @@ namespace PrinoVex.Zip
 				int i = 0;
 				int firstByte = 0;
 				int lastFirstByte = 0;
+				int localHeaderSize = 0;
 				ZipFileEntry tempEntrydata = null;
 				try
 				{
@@ -299,7 +304,7 @@ namespace PrinoVex.Zip
 							if(lastFirstByte != 0)
 							{
 								ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
-								int fixedHeaderSize = tempCentralHeader.FileNameLength + tempCentralHeader.ExtraFieldLength + 30;
+								int fixedHeaderSize = localHeaderSize;
 									
 								CorruptZip corruptZipFile = new CorruptZip();
 								corruptZipFile.FileName = tempCentralHeader.FileName;
@@ -316,14 +321,16 @@ namespace PrinoVex.Zip
 								i++;
 							}
 							lastFirstByte = (int)zipFile.Position;
+							zipFile.Seek(22,SeekOrigin.Current);
+							localHeaderSize = zipFileReader.ReadInt16() + zipFileReader.ReadInt16() + 30;
 						}
-						else 
+						else if(firstByte != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 							zipFile.Seek(zipFile.Position - 3,SeekOrigin.Begin);
 					}
 					if(firstByte == ZIP_CONSTANT.ZIP_CENTRAL_HEADER && lastFirstByte != 0)
 					{
 						ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
-						int fixedHeaderSize = tempCentralHeader.FileNameLength + tempCentralHeader.ExtraFieldLength + 30;
+						int fixedHeaderSize = localHeaderSize;
 						CorruptZip corruptZipFile = new CorruptZip();
 						corruptZipFile.FileName = tempCentralHeader.FileName;
 						corruptZipFile.OrgOffset = tempCentralHeader.OffSetLocalHeader;
@@ -397,7 +404,7 @@ namespace PrinoVex.Zip
 				initZipLocalHeader(zipEntry,zipFileReader);
 				initZipFileName(zipEntry,zipEntry.Header.FileNameLength,zipFileReader);
 				zipEntry.CompressRatio = (float)(1-(float)((float)zipEntry.Header.CompressedSize / (float)zipEntry.Header.UncompressedSize)) * 100;
-				if(zipEntry.Header.CompressedSize > 0)
+				if(zipEntry.Header.CompressedSize >= 0)
 					initZipData(zipEntry,zipFileReader);
 				return zipEntry;
 			}
