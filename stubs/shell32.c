@@ -9,7 +9,7 @@
 typedef struct
 {
 	void *hIcon;
-	void *iIcon;
+	int iIcon;
 	unsigned int dwAttributes;
 	char szDisplayName[260];
 	char szTypeName[80];

@@ -10,7 +10,7 @@ namespace RepairZip.Tests
     public class ZipFileTests
     {
         /// <summary>
-        /// The zips in tests/data were made by the zip command from these files.
+        /// The zips in tests/data were made by the zip and jar commands from these files.
         /// </summary>
         internal static string Expected(string fileName)
         {
@@ -37,7 +37,8 @@ namespace RepairZip.Tests
         public void ReadGivesBackStoredAndDeflatedEntries()
         {
             ZipFile zip = new ZipFile(Data("three.zip"));
-            zip.Read();
+            using (File.OpenRead(Data("three.zip"))) // another program reads it and lets others only read
+                zip.Read();
             Assert.AreEqual(Expected("a.txt"), Contents(zip, "a.txt"));
             Assert.AreEqual(Expected("b.txt"), Contents(zip, "b.txt"));
             Assert.IsNull(zip.GetFileContents("missing.txt"));
@@ -78,6 +79,8 @@ namespace RepairZip.Tests
             ZipFile zip = Read(Data("damaged.zip"));
             Assert.IsTrue(corrupt);
             AssertEveryEntry(zip);
+            // jar marks its entries with a data descriptor and UTF-8 names
+            Assert.AreEqual(Expected("b.txt"), Contents(Read(Data("damaged-jar.zip")), "b.txt"));
         }
 
         [Test]
@@ -85,6 +88,20 @@ namespace RepairZip.Tests
         {
             ZipFile zip = Read(Data("stdin.zip"));
             Assert.AreEqual(Expected("b.txt"), Contents(zip, "-"));
+        }
+
+        [Test]
+        public void ContentsThatCanNotBeUncompressedAreNotGivenBack()
+        {
+            string fileName = Path.GetTempFileName();
+            byte[] bytes = File.ReadAllBytes(Data("three.zip"));
+            bytes[30] = (byte)'A'; // a.txt's local header now names A.txt, so a.txt is known only from the central directory
+            File.WriteAllBytes(fileName, bytes);
+            ZipFile zip = Read(fileName);
+            File.Delete(fileName);
+            Assert.Throws<InvalidDataException>(delegate { zip.GetFileContents("a.txt"); });
+            ((ZipFileEntry)zip.FileEntries["b.txt"]).FileData[0] = 0xFF; // damaged deflate data
+            Assert.Throws<InvalidDataException>(delegate { zip.GetFileContents("b.txt"); });
         }
 
         [Test]

@@ -10,7 +10,7 @@ namespace PrinoVex.Zip
 		public const uint SHGFI_TYPENAME = 0x400;
 		public const uint SHGFI_USEFILEATTRIBUTES = 0x10;
 
-		[DllImport("shell32.dll")]
+		[DllImport("shell32.dll", CharSet=CharSet.Auto)]
 		public static extern IntPtr SHGetFileInfo(string pszPath,uint dwFileAttributes,ref SHFILEINFO psfi,uint cbSizeFileInfo,uint uFlags);
 	
 	}
@@ -21,7 +21,7 @@ namespace PrinoVex.Zip
 public struct SHFILEINFO  
 {    
 	public IntPtr hIcon;
-	public IntPtr iIcon;   
+	public int iIcon;   
 	public uint dwAttributes;   
 	[MarshalAs(UnmanagedType.ByValTStr, SizeConst=260)]                 
 	public string szDisplayName;   

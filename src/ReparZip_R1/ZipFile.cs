@@ -103,7 +103,7 @@ namespace PrinoVex.Zip
 			ZipFileEntry zfe = FileEntries[fileName] as ZipFileEntry;
 			if(zfe != null)
 			{
-				if(zfe.Header.CompressedSize == zfe.Header.UncompressedSize)
+				if(zfe.Header != null && zfe.Header.CompressedSize == zfe.Header.UncompressedSize)
 				{
 					return zfe.FileData;
 				}
@@ -125,7 +125,8 @@ namespace PrinoVex.Zip
 						compressedSize = zfe.CentralHeader.CompressedSize;
 					}
 					
-					uncompress(buff,ref uncompressedSize,zfe.FileData,compressedSize);
+					if(uncompress(buff,ref uncompressedSize,zfe.FileData,compressedSize) != 0)
+						throw new InvalidDataException(fileName + " can't be uncompressed.");
 					return buff;
 				}
 			}
@@ -141,7 +142,7 @@ namespace PrinoVex.Zip
 			
 			try
 			{
-				zipFile = new FileStream(FileName,FileMode.Open);
+				zipFile = new FileStream(FileName,FileMode.Open,FileAccess.Read);
 				readLocalHeaderFiles(zipFile,zipFileReader);
 				if(zipFile.Position < zipFile.Length)
 				{
@@ -313,7 +314,7 @@ namespace PrinoVex.Zip
 								corruptZipFile.RealOffset = lastFirstByte-4;
 								corruptZipFile.Crc = tempCentralHeader.Crc;
 								corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
-								if(tempCentralHeader.GenPurposeBitFlag == 8)
+								if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
 									corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+fixedHeaderSize);
 								else
 									corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+fixedHeaderSize);
@@ -338,7 +339,7 @@ namespace PrinoVex.Zip
 						corruptZipFile.RealOffset = lastFirstByte-4;
 						corruptZipFile.Crc = tempCentralHeader.Crc;
 						corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
-						if(tempCentralHeader.GenPurposeBitFlag == 8)
+						if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
 							corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+fixedHeaderSize);
 						else
 							corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+fixedHeaderSize);

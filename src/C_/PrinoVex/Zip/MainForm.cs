@@ -217,16 +217,26 @@ namespace PrinoVex.Zip
         }
 
         /// <summary>
-        /// Writes every entry of the open zip file into the folder.
+        /// Writes every entry of the open zip file into the folder; one that can't be written there is reported and skipped.
         /// </summary>
         public void ExtractTo(string folder)
         {
+            string root = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             foreach (ZipFileEntry entry in zipFile.FileEntries.Values)
             {
-                string path = Path.Combine(folder, entry.FileName);
-                Directory.CreateDirectory(Path.GetDirectoryName(path));
-                if (!entry.FileName.EndsWith("/"))
-                    File.WriteAllBytes(path, zipFile.GetFileContents(entry.FileName) ?? new byte[0]);
+                try
+                {
+                    string path = Path.GetFullPath(Path.Combine(folder, entry.FileName));
+                    if (!path.StartsWith(root, StringComparison.Ordinal))
+                        throw new IOException(entry.FileName + " lies outside the folder.");
+                    Directory.CreateDirectory(Path.GetDirectoryName(path));
+                    if (!entry.FileName.EndsWith("/"))
+                        File.WriteAllBytes(path, zipFile.GetFileContents(entry.FileName) ?? new byte[0]);
+                }
+                catch (Exception ex)
+                {
+                    MessageBox.Show(this, ex.Message, this.Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                }
             }
         }
 
@@ -247,8 +257,8 @@ namespace PrinoVex.Zip
             listView.Items.Add(new ListViewItem(new string[] {
                 fileEntry.FileName,
                 info.szTypeName,
-                fileEntry.Header.UncompressedSize.ToString(),
-                fileEntry.Header.CompressedSize.ToString(),
+                (fileEntry.Header != null ? fileEntry.Header.UncompressedSize : fileEntry.CentralHeader.UncompressedSize).ToString(),
+                (fileEntry.Header != null ? fileEntry.Header.CompressedSize : fileEntry.CentralHeader.CompressedSize).ToString(),
                 String.Format("{0:0}%", fileEntry.CompressRatio)}));
         }
 
