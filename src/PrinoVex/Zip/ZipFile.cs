@@ -210,7 +210,7 @@ namespace PrinoVex.Zip
 					zipFileReader.ReadBytes(ch.ExtraFieldLength + ch.FileCommentLength);
 					ch.FileName = tempEntry.FileName;
 					tempEntry.CentralHeader.FileName = tempEntry.FileName;
-					tempEntry.CompressRatio = (float)(1-(float)((float)tempEntry.CentralHeader.CompressedSize / (float)tempEntry.CentralHeader.UncompressedSize)) * 100;
+					tempEntry.CompressRatio = (1 - (float)tempEntry.CentralHeader.CompressedSize / tempEntry.CentralHeader.UncompressedSize) * 100;
 					
 					if(FileEntries[tempEntry.FileName] == null)
 					{
@@ -224,7 +224,7 @@ namespace PrinoVex.Zip
 				}
 				centralHeader.Add(ch);
 
-				float r = (float)1 - (float)((float)(zipFile.Length - zipFile.Position) / (float)zipFile.Length);
+				float r = 1 - (float)(zipFile.Length - zipFile.Position) / zipFile.Length;
 				long per = (long)(r*100);
 				if(PercentDone != null)
 					PercentDone(per);
@@ -239,7 +239,7 @@ namespace PrinoVex.Zip
 			{
 				zipFile.Seek(-3,SeekOrigin.Current);
 				firstByte = zipFileReader.ReadInt32();
-				float r = (float)1 - (float)((float)(zipFile.Length - (float)zipFile.Position) / (float)zipFile.Length);
+				float r = 1 - (zipFile.Length - (float)zipFile.Position) / zipFile.Length;
 				long per = (long)(r*100);
 				if(PercentDone != null)
 					PercentDone(per);
@@ -261,7 +261,7 @@ namespace PrinoVex.Zip
 				if(tempEntry == null)
 					break;
 				FileEntries.Add(tempEntry.FileName,tempEntry);
-				float r = (float)1 - (float)((float)(zipFile.Length - (float)zipFile.Position) / (float)zipFile.Length);
+				float r = 1 - (zipFile.Length - (float)zipFile.Position) / zipFile.Length;
 				long per = (long)(r*100);
 				if(PercentDone != null)
 					PercentDone(per);
@@ -404,7 +404,7 @@ namespace PrinoVex.Zip
 				zipEntry = new ZipFileEntry();
 				initZipLocalHeader(zipEntry,zipFileReader);
 				initZipFileName(zipEntry,zipEntry.Header.FileNameLength,zipFileReader);
-				zipEntry.CompressRatio = (float)(1-(float)((float)zipEntry.Header.CompressedSize / (float)zipEntry.Header.UncompressedSize)) * 100;
+				zipEntry.CompressRatio = (1 - (float)zipEntry.Header.CompressedSize / zipEntry.Header.UncompressedSize) * 100;
 				if(zipEntry.Header.CompressedSize >= 0)
 					initZipData(zipEntry,zipFileReader);
 				return zipEntry;
@@ -426,7 +426,7 @@ namespace PrinoVex.Zip
 				zipEntry.Header.Crc = Crc;
 				zipEntry.Header.CompressedSize = CompressedSize;
 				zipEntry.Header.UncompressedSize = UncompressedSize;
-				zipEntry.CompressRatio = (float)(1-(float)((float)zipEntry.Header.CompressedSize / (float)zipEntry.Header.UncompressedSize)) * 100;
+				zipEntry.CompressRatio = (1 - (float)zipEntry.Header.CompressedSize / zipEntry.Header.UncompressedSize) * 100;
 				if(zipEntry.Header.CompressedSize > 0)
 					initZipData(zipEntry,localZipFileReader);
 				return zipEntry;
