@@ -146,7 +146,6 @@ namespace PrinoVex.Zip
 				readLocalHeaderFiles(zipFile,zipFileReader);
 				if(zipFile.Position < zipFile.Length)
 				{
-					ZipFileEntry tempEntry;
 					zipFileReader = new BinaryReader(zipFile);
 					zipFile.Seek(-4,SeekOrigin.Current);
 					int check = zipFileReader.ReadInt32();
@@ -159,7 +158,7 @@ namespace PrinoVex.Zip
 					else
 						zipFile.Seek(-4,SeekOrigin.Current);
 					centralHeaderArr = new ArrayList();
-					tempEntry = readFromCentralDirectory(zipFile,zipFileReader,centralHeaderArr);
+					readFromCentralDirectory(zipFile,zipFileReader,centralHeaderArr);
 
 					if(IsCorrupted)
 						readCorruptFiles(zipFile, filePosition, centralHeaderArr, zipFileReader);
@@ -209,7 +208,6 @@ namespace PrinoVex.Zip
 					initZipFileName(tempEntry,tempEntry.CentralHeader.FileNameLength,zipFileReader);
 					zipFileReader.ReadBytes(ch.ExtraFieldLength + ch.FileCommentLength);
 					ch.FileName = tempEntry.FileName;
-					tempEntry.CentralHeader.FileName = tempEntry.FileName;
 					tempEntry.CompressRatio = (1 - (float)tempEntry.CentralHeader.CompressedSize / tempEntry.CentralHeader.UncompressedSize) * 100;
 					
 					if(FileEntries[tempEntry.FileName] == null)
@@ -244,8 +242,7 @@ namespace PrinoVex.Zip
 				if(PercentDone != null)
 					PercentDone(per);
 			}
-			filePosition = zipFile.Position;
-			filePosition = filePosition - 4;
+			filePosition = zipFile.Position - 4;
 			if(zipFile.Position+4 < zipFile.Length && firstByte == ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 			{
 				zipFile.Seek(-4,SeekOrigin.Current);
@@ -305,8 +302,6 @@ namespace PrinoVex.Zip
 							if(lastFirstByte != 0)
 							{
 								ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
-								int fixedHeaderSize = localHeaderSize;
-									
 								CorruptZip corruptZipFile = new CorruptZip();
 								corruptZipFile.FileName = tempCentralHeader.FileName;
 								corruptZipFile.OrgOffset = tempCentralHeader.OffSetLocalHeader;
@@ -315,9 +310,9 @@ namespace PrinoVex.Zip
 								corruptZipFile.Crc = tempCentralHeader.Crc;
 								corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
 								if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
-									corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+fixedHeaderSize);
+									corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+localHeaderSize);
 								else
-									corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+fixedHeaderSize);
+									corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+localHeaderSize);
 								fileEntries.Add(corruptZipFile);
 								i++;
 							}
@@ -331,7 +326,6 @@ namespace PrinoVex.Zip
 					if(firstByte == ZIP_CONSTANT.ZIP_CENTRAL_HEADER && lastFirstByte != 0)
 					{
 						ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
-						int fixedHeaderSize = localHeaderSize;
 						CorruptZip corruptZipFile = new CorruptZip();
 						corruptZipFile.FileName = tempCentralHeader.FileName;
 						corruptZipFile.OrgOffset = tempCentralHeader.OffSetLocalHeader;
@@ -340,9 +334,9 @@ namespace PrinoVex.Zip
 						corruptZipFile.Crc = tempCentralHeader.Crc;
 						corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
 						if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
-							corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+fixedHeaderSize);
+							corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+localHeaderSize);
 						else
-							corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+fixedHeaderSize);
+							corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+localHeaderSize);
 						fileEntries.Add(corruptZipFile);
 					}
 				}
@@ -366,8 +360,7 @@ namespace PrinoVex.Zip
 		private ZipCentralHeader readCentralHeader(FileStream zipFile, BinaryReader zipFileReader)
 		{
 			ZipCentralHeader zipEntry = null;
-			int firstbyte = 0;
-			firstbyte = zipFileReader.ReadInt32();
+			int firstbyte = zipFileReader.ReadInt32();
 			if(firstbyte==ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 			{
 				zipEntry = new ZipCentralHeader();
@@ -415,8 +408,7 @@ namespace PrinoVex.Zip
 		private ZipFileEntry readZipFileEntry(FileStream zipFile, int Crc, int CompressedSize, int UncompressedSize)
 		{
 			ZipFileEntry zipEntry = null;
-			BinaryReader localZipFileReader = null;
-			localZipFileReader = new BinaryReader(zipFile);
+			BinaryReader localZipFileReader = new BinaryReader(zipFile);
 			int firstbyte = localZipFileReader.ReadInt32();
 			if(firstbyte==ZIP_CONSTANT.ZIP_LOCAL_HEADER)
 			{
@@ -443,7 +435,6 @@ namespace PrinoVex.Zip
 			{
 				zipFileReader.ReadBytes(zipEntry.Header.ExtraFieldLength);
 			}
-			zipEntry.FileData = new byte[zipEntry.Header.CompressedSize];
 			zipEntry.FileData = zipFileReader.ReadBytes(zipEntry.Header.CompressedSize);
 		}
 
@@ -453,8 +444,7 @@ namespace PrinoVex.Zip
 		/// </summary>
 		private void initZipFileName(ZipFileEntry zipEntry, int fileLength, BinaryReader zipFileReader)
 		{
-			byte[] fileNameBytes = new byte[fileLength];
-			fileNameBytes = zipFileReader.ReadBytes(fileLength);
+			byte[] fileNameBytes = zipFileReader.ReadBytes(fileLength);
 			zipEntry.FileName = Encoding.UTF8.GetString(fileNameBytes);
 		}
 
