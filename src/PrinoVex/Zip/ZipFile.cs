@@ -230,20 +230,20 @@ namespace PrinoVex.Zip
 			return tempEntry;
 		}
 
-		private void skipCorruptPortion(FileStream zipFile, BinaryReader zipFileReader, ref long filePosition, ref int firstByte)
+		private void skipCorruptPortion(FileStream zipFile, BinaryReader zipFileReader, ref long filePosition, ref int signature)
 		{
 			IsCorrupted = true;
-			while(zipFile.Position+4 < zipFile.Length && firstByte != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
+			while(zipFile.Position+4 < zipFile.Length && signature != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 			{
 				zipFile.Seek(-3,SeekOrigin.Current);
-				firstByte = zipFileReader.ReadInt32();
+				signature = zipFileReader.ReadInt32();
 				float r = 1 - (zipFile.Length - (float)zipFile.Position) / zipFile.Length;
 				long per = (long)(r*100);
 				if(PercentDone != null)
 					PercentDone(per);
 			}
 			filePosition = zipFile.Position - 4;
-			if(zipFile.Position+4 < zipFile.Length && firstByte == ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
+			if(zipFile.Position+4 < zipFile.Length && signature == ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 			{
 				zipFile.Seek(-4,SeekOrigin.Current);
 			}
@@ -280,71 +280,71 @@ namespace PrinoVex.Zip
 				else
 					FileEntries[tempCentralHeader.FileName] = tempEntrydata;
 			}
-			ArrayList fileEntries = new ArrayList();
+			ArrayList corruptFiles = new ArrayList();
 			if(nExceptions > 0)
 			{
 				zipFile.Seek(0,SeekOrigin.Begin);
 				FileEntries.Clear();
 				int i = 0;
-				int firstByte = 0;
-				int lastFirstByte = 0;
+				int signature = 0;
+				int lastSignatureEnd = 0;
 				int localHeaderSize = 0;
 				ZipFileEntry tempEntrydata = null;
 				try
 				{
-					firstByte = zipFileReader.ReadInt32();
+					signature = zipFileReader.ReadInt32();
 					zipFile.Seek(-4,SeekOrigin.Current);
-					while(firstByte != ZIP_CONSTANT.ZIP_CENTRAL_HEADER && (zipFile.Position+4) < zipFile.Length)
+					while(signature != ZIP_CONSTANT.ZIP_CENTRAL_HEADER && (zipFile.Position+4) < zipFile.Length)
 					{
-						firstByte = zipFileReader.ReadInt32();
-						if(firstByte == ZIP_CONSTANT.ZIP_LOCAL_HEADER)
+						signature = zipFileReader.ReadInt32();
+						if(signature == ZIP_CONSTANT.ZIP_LOCAL_HEADER)
 						{
-							if(lastFirstByte != 0)
+							if(lastSignatureEnd != 0)
 							{
 								ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
 								CorruptZip corruptZipFile = new CorruptZip();
 								corruptZipFile.FileName = tempCentralHeader.FileName;
 								corruptZipFile.OrgOffset = tempCentralHeader.OffSetLocalHeader;
 								corruptZipFile.OrgSize = tempCentralHeader.CompressedSize;
-								corruptZipFile.RealOffset = lastFirstByte-4;
+								corruptZipFile.RealOffset = lastSignatureEnd-4;
 								corruptZipFile.Crc = tempCentralHeader.Crc;
 								corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
 								if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
-									corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+localHeaderSize);
+									corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastSignatureEnd-4)+localHeaderSize);
 								else
-									corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+localHeaderSize);
-								fileEntries.Add(corruptZipFile);
+									corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastSignatureEnd-4)+localHeaderSize);
+								corruptFiles.Add(corruptZipFile);
 								i++;
 							}
-							lastFirstByte = (int)zipFile.Position;
+							lastSignatureEnd = (int)zipFile.Position;
 							zipFile.Seek(22,SeekOrigin.Current);
 							localHeaderSize = zipFileReader.ReadInt16() + zipFileReader.ReadInt16() + 30;
 						}
-						else if(firstByte != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
+						else if(signature != ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 							zipFile.Seek(zipFile.Position - 3,SeekOrigin.Begin);
 					}
-					if(firstByte == ZIP_CONSTANT.ZIP_CENTRAL_HEADER && lastFirstByte != 0)
+					if(signature == ZIP_CONSTANT.ZIP_CENTRAL_HEADER && lastSignatureEnd != 0)
 					{
 						ZipCentralHeader tempCentralHeader = (ZipCentralHeader)centralHeaderArr[i];
 						CorruptZip corruptZipFile = new CorruptZip();
 						corruptZipFile.FileName = tempCentralHeader.FileName;
 						corruptZipFile.OrgOffset = tempCentralHeader.OffSetLocalHeader;
 						corruptZipFile.OrgSize = tempCentralHeader.CompressedSize;
-						corruptZipFile.RealOffset = lastFirstByte-4;
+						corruptZipFile.RealOffset = lastSignatureEnd-4;
 						corruptZipFile.Crc = tempCentralHeader.Crc;
 						corruptZipFile.UnCompressedSize = tempCentralHeader.UncompressedSize;
 						if((tempCentralHeader.GenPurposeBitFlag & 8) != 0)
-							corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastFirstByte-4)+localHeaderSize);
+							corruptZipFile.RealSize = ((int)zipFile.Position-20) - ((lastSignatureEnd-4)+localHeaderSize);
 						else
-							corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastFirstByte-4)+localHeaderSize);
-						fileEntries.Add(corruptZipFile);
+							corruptZipFile.RealSize = ((int)zipFile.Position-4) - ((lastSignatureEnd-4)+localHeaderSize);
+						corruptFiles.Add(corruptZipFile);
 					}
 				}
 				catch
 				{}
 				FileEntries.Clear();
 				zipFile.Seek(0,SeekOrigin.Begin);
-				foreach(CorruptZip tempCorruptFile in fileEntries)
+				foreach(CorruptZip tempCorruptFile in corruptFiles)
 				{
 					if(tempCorruptFile.OrgSize == tempCorruptFile.RealSize)
 					{
@@ -360,11 +360,11 @@ namespace PrinoVex.Zip
 		private ZipCentralHeader readCentralHeader(FileStream zipFile, BinaryReader zipFileReader)
 		{
 			ZipCentralHeader zipEntry = null;
-			int firstbyte = zipFileReader.ReadInt32();
-			if(firstbyte==ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
+			int signature = zipFileReader.ReadInt32();
+			if(signature==ZIP_CONSTANT.ZIP_CENTRAL_HEADER)
 			{
 				zipEntry = new ZipCentralHeader();
-				zipEntry.Signature = firstbyte;
+				zipEntry.Signature = signature;
 				zipEntry.VersionMade = zipFileReader.ReadInt16();
 				zipEntry.VersionExtract = zipFileReader.ReadInt16();
 				zipEntry.GenPurposeBitFlag = zipFileReader.ReadInt16();
@@ -391,8 +391,8 @@ namespace PrinoVex.Zip
 		{
 			ZipFileEntry zipEntry = null;
 			zipFileReader = new BinaryReader(zipFile);
-			int firstbyte = zipFileReader.ReadInt32();
-			if(firstbyte==ZIP_CONSTANT.ZIP_LOCAL_HEADER)
+			int signature = zipFileReader.ReadInt32();
+			if(signature==ZIP_CONSTANT.ZIP_LOCAL_HEADER)
 			{
 				zipEntry = new ZipFileEntry();
 				initZipLocalHeader(zipEntry,zipFileReader);
@@ -409,8 +409,8 @@ namespace PrinoVex.Zip
 		{
 			ZipFileEntry zipEntry = null;
 			BinaryReader localZipFileReader = new BinaryReader(zipFile);
-			int firstbyte = localZipFileReader.ReadInt32();
-			if(firstbyte==ZIP_CONSTANT.ZIP_LOCAL_HEADER)
+			int signature = localZipFileReader.ReadInt32();
+			if(signature==ZIP_CONSTANT.ZIP_LOCAL_HEADER)
 			{
 				zipEntry = new ZipFileEntry();
 				initZipLocalHeader(zipEntry,localZipFileReader);
